@@ -1,0 +1,6 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+
+namespace SelraZo.OnlineSetup{public static class Program{[STAThread]public static int Main(string[] args){try{ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;var catalog=Catalog.Load();if(args.Length==2&&args[0]=="--verify-local"){foreach(var package in catalog.Packages)if(!Download.Verify(Path.Combine(args[1],package.RelativePath.Replace('/',Path.DirectorySeparatorChar)),package))return 2;return 0;}Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);using(var form=new SetupForm(catalog)){if(args.Length==2&&args[0]=="--preview-image"){form.Show();Application.DoEvents();using(var image=new System.Drawing.Bitmap(form.Width,form.Height)){form.DrawToBitmap(image,new System.Drawing.Rectangle(0,0,form.Width,form.Height));image.Save(args[1]);}return 0;}if(args.Length!=0)throw new ArgumentException("Unsupported setup arguments.");form.EnableOnlineCatalog();Application.Run(form);}return 0;}catch(Exception exception){SetupMessageDialog.Show(null,"SelraZo Setup could not start. Open setup again. If the problem continues, download a fresh copy from your SelraZo provider or send the details below to support.\r\n\r\n"+exception.Message,"Could Not Start Setup",MessageBoxIcon.Error);return 1;}}}}
