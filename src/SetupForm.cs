@@ -138,6 +138,7 @@ namespace SelraZo.OnlineSetup
             panel.Controls.Add(choice);
             description.Dock = DockStyle.Fill;
             description.Padding = new Padding(0, 8, 0, 0);
+            description.UseMnemonic = false;
             panel.Controls.Add(description);
 
             var actionRow = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
@@ -157,7 +158,7 @@ namespace SelraZo.OnlineSetup
             var bottom = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = Padding.Empty };
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             bottom.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 235));
-            status.Dock = DockStyle.Fill; status.AutoEllipsis = true; status.TextAlign = ContentAlignment.MiddleLeft;
+            status.Dock = DockStyle.Fill; status.AutoEllipsis = true; status.UseMnemonic = false; status.TextAlign = ContentAlignment.MiddleLeft;
             transfer.Dock = DockStyle.Fill; transfer.TextAlign = ContentAlignment.MiddleRight; transfer.ForeColor = Color.DimGray;
             status.Text = "Internet required. Only the selected package will be downloaded.";
             bottom.Controls.Add(status, 0, 0); bottom.Controls.Add(transfer, 1, 0);
