@@ -248,9 +248,11 @@ namespace SelraZo.OnlineSetup {
                     // LoadIntoBufferAsync takes no token, so disposing the content on cancellation
                     // is what aborts the read. The buffer limit of 2 MiB makes a larger body fail
                     // instead of being read whole.
+                    // A read that fails after the token fired is rethrown as cancellation.
                     using (token.Register(response.Content.Dispose))
-                        await response.Content.LoadIntoBufferAsync(2 * 1024 * 1024).ConfigureAwait(false);
-                    // Turns a read cut short by cancellation into a cancellation exception.
+                        try { await response.Content.LoadIntoBufferAsync(2 * 1024 * 1024).ConfigureAwait(false); }
+                        catch (Exception exception) { if (token.IsCancellationRequested) throw new OperationCanceledException("Release catalog download cancelled.", exception, token); throw; }
+                    // Turns a read that ended as the token fired into a cancellation exception.
                     token.ThrowIfCancellationRequested();
                     Catalog[] catalogs = new JavaScriptSerializer().Deserialize<Catalog[]>(
                         await response.Content.ReadAsStringAsync().ConfigureAwait(false));

@@ -84,6 +84,31 @@ namespace SelraZo.OnlineSetup.Tests
                 Assert.Equal(raw, new Catalog { Release = raw }.DisplayRelease);
         }
 
+        /// <summary>A body that sends nothing until it is disposed, and then fails as a closed connection does.</summary>
+        private sealed class StalledBody : Stream
+        {
+            private readonly ManualResetEventSlim disposed = new ManualResetEventSlim();
+            public override int Read(byte[] buffer, int offset, int count) { disposed.Wait(); throw new ObjectDisposedException("body"); }
+            protected override void Dispose(bool disposing) { disposed.Set(); }
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+        }
+
+        [Fact]
+        public async Task LoadOnlineReportsCancellationDuringTheBodyAsCancellation()
+        {
+            using (var client = new HttpClient(new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new StalledBody()) })))
+            using (var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(300)))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Catalog.LoadOnline(client, "https://localhost:8443/", cancellation.Token));
+        }
+
         private static async Task<Exception> LoadFails(HttpStatusCode status, string body, string root = "https://localhost:8443/")
         {
             using (var client = new HttpClient(new ReplyHandler(_ => new HttpResponseMessage(status) { Content = new StringContent(body) })))
