@@ -27,19 +27,8 @@ namespace SelraZo.OnlineSetup {
     /// Shared colors: Dark fills the message dialog's title bar and Accent fills its OK button.
     /// </summary>
     internal static class SetupTheme {
-        internal static readonly Color Accent;
-        internal static readonly Color Dark;
-
-        static SetupTheme() {
-            Color accent = Color.FromArgb(20, 82, 156);
-            Color dark = Color.FromArgb(4, 34, 92);
-            Apply(ref accent, ref dark);
-            Accent = accent; Dark = dark;
-        }
-
-        private static void Apply(ref Color accent, ref Color dark) {
-            accent = Color.FromArgb(20, 82, 156); dark = Color.FromArgb(4, 34, 92);
-        }
+        internal static readonly Color Accent = Color.FromArgb(20, 82, 156);
+        internal static readonly Color Dark = Color.FromArgb(4, 34, 92);
     }
 
     internal static class SetupMessageDialog {
