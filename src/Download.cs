@@ -9,7 +9,6 @@
  */
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -71,10 +70,9 @@ public static class Download {
                             {
                                 // A stall timeout catches dead connections; cancellation still stops a slow resume immediately.
                                 operation.CancelAfter(TimeSpan.FromSeconds(120));
-                                CancellationToken operationToken=operation.Token;
                                 // Disposing the stream when the linked token fires breaks off a
                                 // read that does not observe the token itself.
-                                using (operationToken.Register(new Action(input.Dispose)))
+                                using (operation.Token.Register(input.Dispose))
                                 {
                                     // A failure after the token fired is rethrown as cancellation,
                                     // so Save can retry a stall timeout while still stopping on
