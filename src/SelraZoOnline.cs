@@ -121,12 +121,12 @@ namespace SelraZo.OnlineSetup {
         /// </summary>
         public string DisplayRelease {
             get {
-                int stamp = (Release ?? "").LastIndexOf('-');
+                int hyphen = (Release ?? "").LastIndexOf('-');
                 DateTimeOffset released;
-                if (stamp > 0 && DateTimeOffset.TryParseExact(Release.Substring(stamp + 1),
+                if (hyphen > 0 && DateTimeOffset.TryParseExact(Release.Substring(hyphen + 1),
                     "yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out released)) {
                     DateTimeOffset local = released.ToLocalTime();
-                    return Release.Substring(0, stamp) + " · " + local.ToString("dd MMM yyyy, hh:mm tt", CultureInfo.InvariantCulture);
+                    return Release.Substring(0, hyphen) + " · " + local.ToString("dd MMM yyyy, hh:mm tt", CultureInfo.InvariantCulture);
                 }
                 return Release;
             }
